@@ -22,7 +22,7 @@ namespace DataAccessLayer
 
             // Ticks keep the names distinct in most cases. Two saves within one tick would use the
             // same name.
-            String fileName = tempStorage + "\\Sysazo_" + DateTime.Now.Ticks.ToString() + ".xml";
+            String fileName = Path.Combine(tempStorage, "Sysazo_" + DateTime.Now.Ticks.ToString() + ".xml");
             
             XMLGenerator xmlGenerator = new XMLGenerator();
             
