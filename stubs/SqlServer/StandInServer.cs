@@ -44,6 +44,7 @@ namespace SqlServerStandIn
                     while (true)
                     {
                         TcpClient client = listener.AcceptTcpClient();
+                        client.NoDelay = true;
                         new Thread(() => new Session(client, dataFolder).Run()) { IsBackground = true }.Start();
                     }
                 }
@@ -281,7 +282,7 @@ namespace SqlServerStandIn
             }
             if (type == 0x6F)
             {
-                return SqlEpoch.AddDays(r.ReadInt32()).AddTicks((long)Math.Round(r.ReadUInt32() * 100000 / 3.0));
+                return SqlEpoch.AddDays(r.ReadInt32()).AddTicks((long)Math.Round(r.ReadUInt32() * 100000.0 / 3));
             }
             if (type == 0x2A)
             {

@@ -32,6 +32,18 @@ namespace DataAccessLayer.Tests
         }
 
         /// <summary>
+        /// Two events that share their Component, Operation and ServerName.
+        /// </summary>
+        public static List<AuditEvent> Events()
+        {
+            return new List<AuditEvent>
+            {
+                new AuditEvent { Component = "Db", ObjectName = "Orders", ObjectType = "Table", Who = "ann", When = new DateTime(2024, 5, 1, 10, 0, 0), Operation = "Update", What = "price changed", Where = "host1", Severity = "High", ServerName = "srv1" },
+                new AuditEvent { Component = "Db", ObjectName = "Stock", ObjectType = "View", Who = "bob", When = new DateTime(2024, 5, 2, 11, 30, 5), Operation = "Update", What = "view altered", Where = "host2", Severity = "Low", ServerName = "srv1" }
+            };
+        }
+
+        /// <summary>
         /// Creates the database and runs the given statements in it, as a caller's own script would.
         /// </summary>
         public static void Prepare(DatabaseInfo info, params string[] statements)
