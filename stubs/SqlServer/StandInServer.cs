@@ -278,7 +278,7 @@ namespace SqlServerStandIn
             }
             if (type == 0x26)
             {
-                return count == 4 ? r.ReadInt32() : count == 8 ? r.ReadInt64() : count == 2 ? r.ReadInt16() : r.ReadByte();
+                return count == 4 ? r.ReadInt32() : r.ReadInt64();
             }
             if (type == 0x6F)
             {

@@ -11,9 +11,9 @@ namespace SqlServerStandIn
 {
     class TSqlBatch
     {
-        private static readonly Regex Token = new Regex(@"\s+|--[^\n]*|N?'(?:[^']|'')*'|\[(?:[^\]]|\]\])*\]|@@?\w+|\w+(?:\.\d+)?|[<>!]=|<>|\|\||\S");
+        private static readonly Regex Token = new Regex(@"\s+|N?'(?:[^']|'')*'|\[(?:[^\]]|\]\])*\]|@@?\w+|\w+|[<>!]=|<>|\S");
 
-        private static readonly HashSet<string> Starters = new HashSet<string> { "IF", "ELSE", "BEGIN", "END", "SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "ALTER", "DROP", ";" };
+        private static readonly HashSet<string> Starters = new HashSet<string> { "IF", "ELSE", "BEGIN", "END", "SELECT", "INSERT", "CREATE", "ALTER", ";" };
 
         /// <summary>
         /// The catalogs that the library and Entity Framework ask for, as views over SQLite's own.
@@ -64,7 +64,7 @@ namespace SqlServerStandIn
         public void Run(string sql)
         {
             tokens = Token.Matches(sql).Select(m => m.Value)
-                .Where(t => !char.IsWhiteSpace(t[0]) && !t.StartsWith("--"))
+                .Where(t => !char.IsWhiteSpace(t[0]))
                 .Select(t => t.StartsWith("N'") ? t.Substring(1) : t).ToList();
             pos = 0;
             while (pos < tokens.Count)
@@ -126,18 +126,17 @@ namespace SqlServerStandIn
         {
             List<string> taken = new List<string>();
             string first = Upper(pos);
-            int depth = 0, cases = 0;
+            int depth = 0;
             bool values = false;
             for (; pos < tokens.Count; pos++)
             {
                 string word = Upper(pos);
-                if (taken.Count > 0 && depth == 0 && cases == 0 && Starters.Contains(word) &&
-                    !(word == "SELECT" && (first == "CREATE" || (first == "INSERT" && !values) || taken.Last().ToUpperInvariant() is "UNION" or "ALL")))
+                // A SELECT goes on a CREATE VIEW or an INSERT that has no VALUES.
+                if (taken.Count > 0 && depth == 0 && Starters.Contains(word) && !(word == "SELECT" && (first == "CREATE" || (first == "INSERT" && !values))))
                 {
                     break;
                 }
                 depth += word == "(" ? 1 : word == ")" ? -1 : 0;
-                cases += word == "CASE" ? 1 : word == "END" ? -1 : 0;
                 values |= word == "VALUES";
                 taken.Add(tokens[pos]);
             }

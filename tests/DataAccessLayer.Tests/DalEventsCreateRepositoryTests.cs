@@ -27,6 +27,7 @@ namespace DataAccessLayer.Tests
             {
                 Assert.Equal(0, SqlServerFixture.Scalar(info, "SELECT Count(*) FROM [" + table + "]"));
             }
+            Assert.Equal(2, SqlServerFixture.Scalar(info, "SELECT Count(*) FROM sys.indexes WHERE name IN ('ClustIndex-tblEvent-_When', 'ClustIndex-tblEventTha-_When')"));
             Assert.Equal(new object[] { "High", "Low", "Medium" }, SqlServerFixture.Column(info, "SELECT Severity FROM tblSeverity ORDER BY Severity"));
         }
 
