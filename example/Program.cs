@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
@@ -12,7 +11,7 @@ namespace Example
 {
     /// <summary>
     /// Calls every job of the data access layer on a file of events, as a caller of the library does.
-    /// Arguments: server database user password events.xml xml-folder [table-for-AdoDal]
+    /// Arguments: server database user password events.xml xml-folder [table-for-AdoDal, such as tblEventTha]
     /// </summary>
     class Program
     {
@@ -49,7 +48,6 @@ namespace Example
             {
                 Run("AdoDal", () =>
                 {
-                    CreateTable(info);
                     new AdoDal(info).SaveData(events);
                     Console.WriteLine(events.Count + " events written to " + info.TableName);
                 });
@@ -65,23 +63,6 @@ namespace Example
             catch (SysazoCustomException e)
             {
                 Console.WriteLine(job + " failed: " + e.Message + ": " + e.InnerException?.Message);
-            }
-        }
-
-        /// <summary>
-        /// AdoDal inserts into a table that its caller provides, with the columns its INSERT names.
-        /// </summary>
-        static void CreateTable(DatabaseInfo info)
-        {
-            using (SqlConnection connection = new SqlConnection(ConnectionStringBuilder.BuildWithDatabase(info)))
-            {
-                connection.Open();
-                SqlCommand command = new SqlCommand("IF NOT EXISTS (SELECT * FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @table) " +
-                    "CREATE TABLE [" + info.TableName.Replace("]", "]]") + "] ([Component] nvarchar(1024), [ObjectName] nvarchar(1024), [ObjectType] nvarchar(1024), " +
-                    "[Who] nvarchar(1024), [_When] datetime NOT NULL, [Operation] nvarchar(1024), [What] nvarchar(max), [Where] nvarchar(1024), " +
-                    "[Severity] nvarchar(1024), [ServerName] nvarchar(1024))", connection);
-                command.Parameters.AddWithValue("@table", info.TableName);
-                command.ExecuteNonQuery();
             }
         }
     }

@@ -28,7 +28,7 @@ namespace DataAccessLayer
             bool isSuccess = true;
 
             // Query to insert audit event
-            String sql = "INSERT INTO [" + dbInfo.TableName + "] ([Component], [ObjectName], [ObjectType], [Who], [_When], [Operation], [What], [Where], [Severity], [ServerName]) select @Component, @ObjectName, @ObjectType, @Who, @When, @Operation, @What, @Where, @Severity, @ServerName";
+            String sql = "INSERT INTO [" + dbInfo.TableName + "] ([Component], [ObjectName], [ObjectType], [Who], [_When], [Operation], [What], [_Where], [Severity], [ServerName]) select @Component, @ObjectName, @ObjectType, @Who, @When, @Operation, @What, @Where, @Severity, @ServerName";
 
             // Command to execute
             SqlCommand cmd = new SqlCommand(sql, connection, transaction);
@@ -252,8 +252,8 @@ namespace DataAccessLayer
                                 "[AER_ThreAlert_Status] [nvarchar](max) NULL, \r\n" +
                                 "[Reserved1] [nvarchar](1024) NULL, \r\n" +
                                 "[Reserved2] [nvarchar](max) NULL, \r\n" +
-                                "[Alert_Status] [nvarchar](max) NOT NULL, \r\n" +
-                                "[status_Alert] [nvarchar](50) NOT NULL, \r\n" +
+                                "[Alert_Status] [nvarchar](max) NOT NULL DEFAULT 'N/A', \r\n" +
+                                "[status_Alert] [nvarchar](50) NOT NULL DEFAULT 'N/A', \r\n" +
                                 "CONSTRAINT [PK_" + tableName + "] PRIMARY KEY NONCLUSTERED \r\n" +
                                 "( \r\n" +
                                 "[Id] ASC \r\n" +

@@ -47,8 +47,8 @@ namespace DataAccessLayer
         public String Reserved2 { get; set; }
 
         /// <summary>
-        /// This property and status_Alert map to NOT NULL columns. The database default applies
-        /// only to the ALTER path, so Entity Framework inserts with null here fail.
+        /// This property and status_Alert map to NOT NULL columns. Entity Framework inserts the
+        /// null rather than the database default, so inserts with null here fail.
         /// </summary>
         public String Alert_Status { get; set; }
 

@@ -16,9 +16,8 @@ namespace DataAccessLayer.Tests
         public AdoDalSaveDataTests(SqlServerFixture sqlServer)
         {
             info = sqlServer.NewDatabase();
-            info.TableName = "AuditLog";
-            SqlServerFixture.Prepare(info, "CREATE TABLE [AuditLog] ([Component] nvarchar(1024), [ObjectName] nvarchar(1024), [ObjectType] nvarchar(1024), [Who] nvarchar(1024), " +
-                "[_When] datetime NOT NULL, [Operation] nvarchar(1024), [What] nvarchar(max), [Where] nvarchar(1024), [Severity] nvarchar(1024), [ServerName] nvarchar(1024))");
+            info.TableName = "tblEventTha";
+            new AdoDal(info).CreateDatabase();
         }
 
         [Fact]
@@ -26,9 +25,10 @@ namespace DataAccessLayer.Tests
         {
             Assert.True(new AdoDal(info).SaveData(SqlServerFixture.Events()));
 
-            Assert.Equal(new object[] { "ann", "bob" }, SqlServerFixture.Column(info, "SELECT Who FROM AuditLog ORDER BY _When"));
-            Assert.Equal(new object[] { new DateTime(2024, 5, 1, 10, 0, 0), new DateTime(2024, 5, 2, 11, 30, 5) }, SqlServerFixture.Column(info, "SELECT _When FROM AuditLog ORDER BY _When"));
-            Assert.Equal("host2", SqlServerFixture.Scalar(info, "SELECT [Where] FROM AuditLog WHERE Who = 'bob'"));
+            Assert.Equal(new object[] { "ann", "bob" }, SqlServerFixture.Column(info, "SELECT Who FROM tblEventTha ORDER BY _When"));
+            Assert.Equal(new object[] { new DateTime(2024, 5, 1, 10, 0, 0), new DateTime(2024, 5, 2, 11, 30, 5) }, SqlServerFixture.Column(info, "SELECT _When FROM tblEventTha ORDER BY _When"));
+            Assert.Equal("host2", SqlServerFixture.Scalar(info, "SELECT [_Where] FROM tblEventTha WHERE Who = 'bob'"));
+            Assert.Equal("N/A", SqlServerFixture.Scalar(info, "SELECT Alert_Status FROM tblEventTha WHERE Who = 'bob' AND status_Alert = 'N/A'"));
         }
 
         [Fact]
@@ -40,7 +40,7 @@ namespace DataAccessLayer.Tests
             SysazoCustomException error = Assert.Throws<SysazoCustomException>(() => new AdoDal(info).SaveData(events));
 
             Assert.IsType<SqlTypeException>(error.InnerException);
-            Assert.Equal(0, SqlServerFixture.Scalar(info, "SELECT Count(*) FROM AuditLog"));
+            Assert.Equal(0, SqlServerFixture.Scalar(info, "SELECT Count(*) FROM tblEventTha"));
         }
     }
 }
