@@ -195,7 +195,7 @@ namespace SqlServerStandIn
                 Done(0xFD, 2, 0);
                 return;
             }
-            db = new SqliteConnection("Data Source=" + file);
+            db = new SqliteConnection("Data Source=" + file + ";Pooling=False");
             db.Open();
             TSqlBatch.Prepare(db, dataFolder);
             EnvChange(1, BVarChar(database), BVarChar("master"));
