@@ -206,10 +206,10 @@ namespace DataAccessLayer
                     }
                     mainEvent.ServerNameId = serverNameId;
 
-                    // Severity is never added here; a name other than High, Medium or Low yields
-                    // null and the next line throws, so no event of the batch is saved.
+                    // Severity is never added here; a name other than High, Medium or Low, or none,
+                    // finds no row and takes the default id 0, as the other lookups do.
                     var severity = severityDal.Search().FirstOrDefault(row => row.Name == evt.Severity);                    
-                    mainEvent.SeverityId = severity.Id;
+                    mainEvent.SeverityId = severity != null ? severity.Id : 0;
 
                     // Events are only queued; nothing reaches the event tables until the Saves
                     // after the loop, while new lookup rows are already committed.

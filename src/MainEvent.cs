@@ -25,17 +25,13 @@ namespace DataAccessLayer
         
         public DateTime _When { get; set; }
         
-        /// <summary>
-        /// This property and SeverityId are non-nullable, but the columns allow NULL. Reading a row
-        /// with NULL there fails to materialise.
-        /// </summary>
-        public int OperationId { get; set; }
+        public int? OperationId { get; set; }
 
         public String What { get; set; }
 
         public String _Where { get; set; }
 
-        public int SeverityId { get; set; }
+        public int? SeverityId { get; set; }
 
         public int ServerNameId { get; set; }
 

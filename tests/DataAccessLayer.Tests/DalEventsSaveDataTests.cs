@@ -1,7 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using DataAccessLayer;
-using Errors;
 using ParserInterfaces;
 using Xunit;
 
@@ -37,15 +37,17 @@ namespace DataAccessLayer.Tests
         }
 
         [Fact]
-        public void SaveData_WithAnUnknownSeverity_ThrowsAndSavesNoEventOfTheBatch()
+        public void SaveData_WithAnUnknownOrNoSeverity_SavesTheEventsWithoutASeverityId()
         {
             List<AuditEvent> events = SqlServerFixture.Events();
+            events[0].Severity = null;
             events[1].Severity = "Critical";
 
-            Assert.Throws<SysazoCustomException>(() => new DalEvents(info).SaveData(events));
+            Assert.True(new DalEvents(info).SaveData(events));
 
-            Assert.Equal(0, SqlServerFixture.Scalar(info, "SELECT Count(*) FROM tblEvent"));
-            Assert.Equal(0, SqlServerFixture.Scalar(info, "SELECT Count(*) FROM tblEventTha"));
+            Assert.Equal(new object[] { 0, 0 }, SqlServerFixture.Column(info, "SELECT SeverityId FROM tblEvent ORDER BY Id"));
+            Assert.Equal(new object[] { DBNull.Value, DBNull.Value }, SqlServerFixture.Column(info, "SELECT Severity FROM viewEvent ORDER BY Id"));
+            Assert.Equal(new object[] { DBNull.Value, "Critical" }, SqlServerFixture.Column(info, "SELECT Severity FROM tblEventTha ORDER BY Id"));
         }
 
         [Fact]
