@@ -20,9 +20,8 @@ namespace DataAccessLayer
         public bool SaveData(IEnumerable<AuditEvent> auditEvents)
         {
 
-            // Ticks keep the names distinct in most cases. Two saves within one tick would use the
-            // same name.
-            String fileName = Path.Combine(tempStorage, "Sysazo_" + DateTime.Now.Ticks.ToString() + ".xml");
+            // Ticks order the names; the Guid keeps two saves within one tick apart.
+            String fileName = Path.Combine(tempStorage, "Sysazo_" + DateTime.Now.Ticks.ToString() + "_" + Guid.NewGuid().ToString("N") + ".xml");
             
             XMLGenerator xmlGenerator = new XMLGenerator();
             
