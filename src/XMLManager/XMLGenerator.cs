@@ -12,9 +12,11 @@ namespace XMLManager
         public void SaveXML(String fileName, Object data, Type type)
         {
             XmlSerializer serializer = new XmlSerializer(type);
+            // Data of another kind, such as an array for a List type, is copied into the type first.
+            Object value = type.IsInstanceOfType(data) ? data : Activator.CreateInstance(type, data);
             using (FileStream stream = new FileStream(fileName, FileMode.Create))
             {
-                serializer.Serialize(stream, data);
+                serializer.Serialize(stream, value);
             }
         }
     }

@@ -15,7 +15,7 @@ namespace DataAccessLayer.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "tempstorage-" + Guid.NewGuid().ToString("N"));
             var dal = new TempStorageDal(folder);
-            var events = new List<AuditEvent>
+            var events = new[]
             {
                 new AuditEvent { Component = "Db", Who = "ann", When = new DateTime(2024, 5, 1, 10, 0, 0), Severity = "High" },
                 new AuditEvent { Component = "Web", Who = "bob", When = new DateTime(2024, 5, 2, 11, 0, 0), Severity = "Low" }
