@@ -56,9 +56,8 @@ namespace DataAccessLayer
             {
                 foreach (AuditEvent evt in auditEvents)
                 {
-                    // Only the last event's result is kept; an earlier false is overwritten by a
-                    // later true.
-                    status = Execute(evt);
+                    // A false from any event is kept; the later events still run.
+                    status &= Execute(evt);
                 }
                 // All events commit together; any exception rolls back the whole batch.
                 transaction.Commit();
@@ -79,7 +78,7 @@ namespace DataAccessLayer
         public void CreateDatabase()
         {
             //// create the database if it doesn't exist
-            SqlConnection sqlConnection = new SqlConnection(ConnectionStringBuilder.BuildWithoutDatabase(dbInfo));
+            using SqlConnection sqlConnection = new SqlConnection(ConnectionStringBuilder.BuildWithoutDatabase(dbInfo));
             sqlConnection.Open();
             SqlCommand sqlCommand = sqlConnection.CreateCommand();
             // A null name becomes empty so the parameter and the bracketed identifier get a
