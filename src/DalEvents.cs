@@ -52,27 +52,27 @@ namespace DataAccessLayer
                 //// create database first
                 adoDal.CreateDatabase();
                 //// adding severity records
-                List<SampleTable> st = severityDal.Search().ToList<SampleTable>();
+                List<SampleTable> severities = severityDal.Search().ToList();
                 // The severity rows are read once before any insert, so each check runs against
                 // the table as it was; a second run of this method finds all three names and adds
                 // nothing.
-                if (st.FirstOrDefault(row => row.Name == "High") == null)
+                if (severities.FirstOrDefault(row => row.Name == "High") == null)
                 {
-                    SampleTable funcaEntity = new SampleTable();
-                    funcaEntity.Name = "High";
-                    severityDal.Add(funcaEntity);
+                    SampleTable severityEntity = new SampleTable();
+                    severityEntity.Name = "High";
+                    severityDal.Add(severityEntity);
                 }
-                if (st.FirstOrDefault(row => row.Name == "Medium") == null)
+                if (severities.FirstOrDefault(row => row.Name == "Medium") == null)
                 {
-                    SampleTable funcaEntity = new SampleTable();
-                    funcaEntity.Name = "Medium";
-                    severityDal.Add(funcaEntity);
+                    SampleTable severityEntity = new SampleTable();
+                    severityEntity.Name = "Medium";
+                    severityDal.Add(severityEntity);
                 }
-                if (st.FirstOrDefault(row => row.Name == "Low") == null)
+                if (severities.FirstOrDefault(row => row.Name == "Low") == null)
                 {
-                    SampleTable funcaEntity = new SampleTable();
-                    funcaEntity.Name = "Low";
-                    severityDal.Add(funcaEntity);
+                    SampleTable severityEntity = new SampleTable();
+                    severityEntity.Name = "Low";
+                    severityDal.Add(severityEntity);
                 }
                 // One Save commits all missing severity rows together; SaveData looks severities
                 // up by name and depends on these three existing.
