@@ -23,10 +23,6 @@ namespace DataAccessLayer
         /// </summary>
         protected override bool Execute(AuditEvent evt)
         {
-            // Always true. A failed insert surfaces as a SqlException from ExecuteNonQuery, not as
-            // a false return.
-            bool isSuccess = true;
-
             // Query to insert audit event
             String sql = "INSERT INTO [" + dbInfo.TableName + "] ([Component], [ObjectName], [ObjectType], [Who], [_When], [Operation], [What], [_Where], [Severity], [ServerName]) select @Component, @ObjectName, @ObjectType, @Who, @When, @Operation, @What, @Where, @Severity, @ServerName";
 
@@ -50,7 +46,9 @@ namespace DataAccessLayer
             // Start execution
             cmd.ExecuteNonQuery();
 
-            return isSuccess;
+            // Always true. A failed insert surfaces as a SqlException from ExecuteNonQuery, not as
+            // a false return.
+            return true;
         }
 
         /// <summary>
