@@ -44,7 +44,7 @@ namespace DataAccessLayer
         }
         #endregion
 
-        #region IDALEvents Members
+        #region IDalEvents Members
         public void CreateRepository()
         {
             try
@@ -90,7 +90,7 @@ namespace DataAccessLayer
         {
             // This count is never read, but it still enumerates the sequence once before the loop,
             // so a lazily produced sequence is evaluated twice.
-            var auditEventsCount = auditEvents.Count<AuditEvent>();
+            var auditEventsCount = auditEvents.Count();
             var status = true;
             try
             {
